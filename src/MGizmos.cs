@@ -1,4 +1,5 @@
 using UnityEngine;
+using Caldavo.Extended;
 
 namespace Caldavo
 {

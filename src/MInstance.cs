@@ -199,13 +199,10 @@ namespace Caldavo
 			// Subscribe checkups to the manager
 			if (MManager.Config.EnableInstanceUpdates)
 			{
-				// Subscribing only from Available or the default state keeps a repeated UnPool on
-				// an active or virtual instance from adding InstanceUpdate twice.
-				if (Status == MUtil.PoolState.Available ||
-				    Status == default(MUtil.PoolState))
-				{
-					MManager.Instance.TimerUpdates += InstanceUpdate;
-				}
+				// Taking the update off first keeps a repeated UnPool from adding InstanceUpdate
+				// twice, also after RunClip has made the instance active through the pool.
+				MManager.Instance.TimerUpdates -= InstanceUpdate;
+				MManager.Instance.TimerUpdates += InstanceUpdate;
 			}
 
 			MPoolManager.Instance.SetInstanceActive(this);
@@ -734,6 +731,11 @@ namespace Caldavo
 				// Removing the last voice returns the whole instance to the pool.
 				Pool();
 			}
+		}
+
+		internal void SetDistance(double distance)
+		{
+			Distance = distance;
 		}
 
 		internal void SeekTo(float seekPosition)

@@ -444,7 +444,7 @@ namespace Caldavo {
 			_child.Loop = Loop;
 			_child.SpatialBlend = _spatialBlend;
 			_child.MixerGroup = _mixerGroup;
-			_child.Pan = _pan;
+			_child.Pan = Pan;
 			_child.Hrtf = _hrtf;
 			_child.Spread = _spread;
 			_child.Doppler = _doppler;
