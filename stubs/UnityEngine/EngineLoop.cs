@@ -52,14 +52,19 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Advances time, calls Start once then Update on live behaviours, resumes coroutines
-        /// whose wait is over and advances every playing AudioSource.
+        /// Advances time and every playing AudioSource with it, calls Start once then Update on
+        /// live behaviours, and resumes coroutines whose wait is over.
         /// </summary>
         public static void Step(float deltaTime)
         {
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             Time.realtimeSinceStartup += deltaTime;
+            foreach (AudioSource s in Sources.ToArray())
+            {
+                if (s != null)
+                    s.Advance(deltaTime);
+            }
 
             foreach (MonoBehaviour b in Behaviours.ToArray())
             {
@@ -80,12 +85,6 @@ namespace UnityEngine
                     _coroutines.Remove(c);
                     Run(c);
                 }
-            }
-
-            foreach (AudioSource s in Sources.ToArray())
-            {
-                if (s != null)
-                    s.Advance(deltaTime);
             }
         }
 

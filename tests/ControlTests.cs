@@ -1,0 +1,151 @@
+using UnityEngine;
+using Xunit;
+using static Caldavo.Tests.Game;
+
+namespace Caldavo.Tests
+{
+    /// <summary>
+    /// Jobs 8, 9, 10 and 12: handle control, RTPC, voice management and quad ambience.
+    /// </summary>
+    public class ControlTests
+    {
+        [Fact]
+        public void Handle_controls_volume_position_priority_parameter_and_merging()
+        {
+            Start();
+            MHandle handle = Sound(10, "a").Play(new Vector3(0, 0, 0.5f));
+            Step(3);
+
+            handle.SetVolume(0.5f);
+            handle.SetPosition(new Vector3(0, 0, 4));
+            handle.SetPriority(5);
+            handle.InputParameter = 0.75f;
+            Step();
+            AudioSource source = Playing("a");
+            Assert.Equal(0.5f * 0.25f, source.volume, 3);
+            Assert.Equal(new Vector3(0, 0, 4), source.transform.position);
+            Assert.Equal(5, handle.GetPriority());
+            Assert.Equal(0.75f, MRtpcManager.GetInstanceParameter(handle._instance));
+            Assert.Equal(0.4f, handle.Age, 3);
+            Assert.Equal(Time.time - 0.4f, handle.TimeStamp, 3);
+
+            MHandle other = Sound(10, "b").Play(Vector3.zero);
+            handle.MergeHandle(other);
+            Assert.False(other.HasInstance);
+            Assert.Equal(2, handle._instance.GetVoiceCount());
+            handle.Stop(0);
+            Step();
+            AssertAllPooled();
+        }
+
+        [Fact]
+        public void Rtpc_values_move_volume_pitch_and_filters_through_their_curves()
+        {
+            Start();
+            int level = Animator.StringToHash("level");
+            int tone = Animator.StringToHash("tone");
+            MSound sound = Sound();
+            sound.RtpcProp = new MRtpcProp();
+            sound.RtpcProp.Items.Add(new MModulationItem { Input = MRtpcManager.Parameters.RTPC, RtpcHash = level, Output = MRtpcManager.Targets.volume, Curve = AnimationCurve.Linear(0, 0, 1, -20) });
+            sound.RtpcProp.Items.Add(new MModulationItem { Input = MRtpcManager.Parameters.Instance, Output = MRtpcManager.Targets.pitch, Curve = AnimationCurve.Linear(0, 0, 1, 12) });
+            sound.RtpcProp.Items.Add(new MModulationItem { Input = MRtpcManager.Parameters.RTPC, RtpcHash = tone, Output = MRtpcManager.Targets.lpf, Curve = AnimationCurve.Linear(0, 22000, 1, 1000), TriggerOnly = true });
+            MRtpcManager.SetRtpc(tone, 1);
+
+            MHandle handle = sound.Play(new Vector3(0, 0, 0.5f));
+            Step();
+            AudioSource source = Playing()[0];
+            Assert.Equal(1f, source.volume, 3);
+            Assert.Equal(1000f, source.GetComponent<AudioLowPassFilter>().cutoffFrequency, 1);
+
+            MRtpcDict.SetValue(level, 1);
+            handle.InputParameter = 1;
+            MRtpcManager.SetRtpc(tone, 0);
+            Step(2);
+            Assert.Equal(0.1f, source.volume, 3);
+            Assert.Equal(2f, source.pitch, 3);
+            Assert.Equal(1000f, source.GetComponent<AudioLowPassFilter>().cutoffFrequency, 1);
+        }
+
+        [Fact]
+        public void Voices_are_stolen_by_priority_culled_to_virtual_and_brought_back()
+        {
+            Start(c => { c.MinVoiceCount = 2; c.MaxVoiceCount = 2; c.VoiceBuffer = 2; });
+            MSound low = Sound(10, "low");
+            low.AdvancedProp = new MAdvancedProp { Priority = 200 };
+            MSound high = Sound(10, "high");
+            high.AdvancedProp = new MAdvancedProp { Priority = 10 };
+            MHandle first = low.Play(Vector3.zero);
+            low.Play(Vector3.zero);
+            Step();
+
+            MHandle winner = high.Play(Vector3.zero);
+            Step();
+            Assert.NotNull(Playing("high"));
+            Assert.Single(Pools._vVirtual.GetObjects());
+
+            winner.Stop(0);
+            Step();
+            Assert.Equal(2, Playing().FindAll(s => s.clip.name == "low").Count);
+            Assert.Empty(Pools._vVirtual.GetObjects());
+
+            first.SetVolume(0);
+            Step();
+            Assert.Single(Playing());
+            Assert.Single(Pools._vVirtual.GetObjects());
+            first.SetVolume(1);
+            Step(2);
+            Assert.Equal(2, Playing().Count);
+            Assert.All(Playing(), s => Assert.Equal(0.6f, s.time, 3));
+        }
+
+        [Fact]
+        public void Mixer_group_volume_mute_and_voice_limit_reach_its_voices()
+        {
+            Start();
+            MMixerGroup group = ScriptableObject.CreateInstance<MMixerGroup>();
+            group.MaxVoices = 1;
+            MSound a = Sound(10, "a"), b = Sound(10, "b"), c = Sound(10, "c");
+            a.OutputGroup = b.OutputGroup = c.OutputGroup = group;
+
+            a.Play(Vector3.zero);
+            b.Play(Vector3.zero);
+            group.VolumeLinear = 0.5f;
+            Step();
+            Assert.Single(Playing());
+            Assert.Equal(0.5f, Playing("a").volume, 3);
+
+            group.PoolCulling = MUtil.AgeEdgeItem.Oldest;
+            c.Play(Vector3.zero);
+            Step();
+            Assert.Null(Playing("a"));
+            Assert.Single(Playing());
+
+            group.Mute = true;
+            group.StopOldestVoice();
+            Step();
+            Assert.Empty(Playing());
+        }
+
+        [Fact]
+        public void Quad_ambience_plays_four_voices_around_the_listener_and_follows_it()
+        {
+            Start();
+            MQuadAmbience quad = ScriptableObject.CreateInstance<MQuadAmbience>();
+            quad.AudioProp = new MAudioProp { Looping = true };
+            quad.SpatialProp = new MSpatialProp();
+            quad.FL.Content = Clip(10, "fl");
+            quad.FR.Content = Clip(10, "fr");
+            quad.RL.Content = Clip(10, "rl");
+            quad.RR.Content = Clip(10, "rr");
+
+            quad.Play(Vector3.zero);
+            Step();
+            Assert.Equal(4, Playing().Count);
+
+            Camera.main.transform.position = new Vector3(10, 0, 0);
+            Step();
+            Assert.Equal(new Vector3(11, 0, -1), Playing("fl").transform.position);
+            Assert.Equal(new Vector3(9, 0, 1), Playing("rr").transform.position);
+        }
+    }
+}
