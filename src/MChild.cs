@@ -226,6 +226,11 @@ namespace Caldavo
 			child.Controller.Child = child;
 			child.Controller.Init();
 
+			if (MChildComponentCallback != null)
+			{
+				MChildComponentCallback(go);
+			}
+
 			return child;
 		}
 

@@ -73,21 +73,41 @@ namespace Caldavo
         }
 
         /// <summary>
-        /// Always returns false, and no branch of the switch does any work.
+        /// Stops the oldest, the youngest or all of the input's voices with the fade; returns
+        /// whether any stopped.
         /// </summary>
         public static bool Stop(MPlayable input, MUtil.StopMode stopMode = MUtil.StopMode.all, float fadeOutTime = 0.0f, MUtil.EasingCurve fadeOutCurve = MUtil.EasingCurve.linear)
         {
-            switch (stopMode)
+            MVoice[] voices = MPoolManager.Instance.GetVoices(input);
+            if (voices.Length == 0)
             {
-                case MUtil.StopMode.oldest:
-                    break;
-                case MUtil.StopMode.youngest:
-                    break;
-                case MUtil.StopMode.all:
-                    break;
+                return false;
             }
 
-            return false;
+            MVoice target = voices[0];
+            for (int i = 0; i < voices.Length; i++)
+            {
+                switch (stopMode)
+                {
+                    case MUtil.StopMode.oldest:
+                        if (voices[i].TimeStamp < target.TimeStamp)
+                            target = voices[i];
+                        break;
+                    case MUtil.StopMode.youngest:
+                        if (voices[i].TimeStamp > target.TimeStamp)
+                            target = voices[i];
+                        break;
+                    case MUtil.StopMode.all:
+                        voices[i].Stop(fadeOutTime);
+                        break;
+                }
+            }
+
+            if (stopMode != MUtil.StopMode.all)
+            {
+                target.Stop(fadeOutTime);
+            }
+            return true;
         }
         #endregion
 
@@ -1078,7 +1098,7 @@ namespace Caldavo
                 {
                     if (_soundHierarchy[i].SpatialProp.ParentOverride)
                     {
-                        return _soundHierarchy[0].SpatialProp.RollOff;
+                        return _soundHierarchy[i].SpatialProp.RollOff;
                     }
                 }
             }
@@ -1091,7 +1111,7 @@ namespace Caldavo
             {
                 if (_soundHierarchy[i].SpatialProp != null)
                 {
-                    if (_soundHierarchy[i].SpatialProp.ParentOverride && _soundHierarchy[0].SpatialProp.RollOff == MDistanceAttenuation.Rolloff.Custom)
+                    if (_soundHierarchy[i].SpatialProp.ParentOverride && _soundHierarchy[i].SpatialProp.RollOff == MDistanceAttenuation.Rolloff.Custom)
                     {
                         return _soundHierarchy[i].SpatialProp.CustomRollOff;
                     }
@@ -1104,11 +1124,11 @@ namespace Caldavo
         {
             for (int i = _hierarchyLevel; i >= 0; i--)
             {
-                if (_soundHierarchy[_hierarchyLevel].SpatialProp != null)
+                if (_soundHierarchy[i].SpatialProp != null)
                 {
                     if (_soundHierarchy[i].SpatialProp.ParentOverride)
                     {
-                        return _soundHierarchy[_hierarchyLevel].SpatialProp.MinDistance;
+                        return _soundHierarchy[i].SpatialProp.MinDistance;
                     }
                 }
             }
@@ -1131,8 +1151,8 @@ namespace Caldavo
         }
 
         /// <summary>
-        /// The search goes from the deepest level up and stops at the first Unity group found. An
-        /// MMixerGroup is never assigned, so the group output is always null.
+        /// The search goes from the deepest level up and stops at the first Unity group found; the
+        /// deepest OutputGroup is the MMixerGroup.
         /// </summary>
         private static void AccumMixerGroup(out MMixerGroup group, out AudioMixerGroup unityGroup)
         {
@@ -1143,16 +1163,16 @@ namespace Caldavo
             {
                 if (group == null)
                 {
-                    if (_soundHierarchy[_hierarchyLevel].OutputGroup != null)
+                    if (_soundHierarchy[i].OutputGroup != null)
                     {
-                        _soundHierarchy[_hierarchyLevel].OutputGroup.GetGroup();
-                        unityGroup = _soundHierarchy[_hierarchyLevel].OutputGroup.GetGroup();
+                        group = _soundHierarchy[i].OutputGroup;
+                        unityGroup = _soundHierarchy[i].OutputGroup.GetGroup();
                     }
                 }
 
                 if (unityGroup == null)
                 {
-                    if (_soundHierarchy[_hierarchyLevel].AudioProp != null)
+                    if (_soundHierarchy[i].AudioProp != null)
                     {
                         if (_soundHierarchy[i].AudioProp.ParentOverride)
                         {

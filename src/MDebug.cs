@@ -1,17 +1,17 @@
 using UnityEngine;
-#pragma warning disable 0414
+
 namespace Caldavo
 {
     /// <summary>
-    /// Thin wrappers around Unity's Debug log. LogObject and DebugFilter do nothing, and
-    /// DebugFilter always returns false.
+    /// Thin wrappers around Unity's Debug log. While SoundFilter is set, DebugFilter and LogObject
+    /// speak only of the sounds whose names contain it.
     /// </summary>
     public class MDebug
     {
         #region General
         /// <summary>
-        /// These fields are not read by any method shown here, which is why warning 0414 is
-        /// suppressed.
+        /// Part of a sound's name to debug; empty debugs every sound. BreakOnFilter pauses the
+        /// editor (Debug.Break) whenever DebugFilter matches.
         /// </summary>
         public static string SoundFilter = string.Empty;
         public static bool BreakOnFilter = false;
@@ -20,14 +20,28 @@ namespace Caldavo
 
         public static void LogObject(string message, MObject soundObject = null, GameObject go = null)
         {
+            string soundName = soundObject != null ? soundObject.name : string.Empty;
+            if (!string.IsNullOrEmpty(SoundFilter) && !soundName.Contains(SoundFilter))
+            {
+                return;
+            }
 
+            Debug.Log(message + " (sound: " + soundName + ", object: " + (go != null ? go.name : string.Empty) + ")");
         }
 
         public static bool DebugFilter(string input, string message = "was filtered for!")
         {
+            if (string.IsNullOrEmpty(SoundFilter) || !input.Contains(SoundFilter))
+            {
+                return false;
+            }
 
-
-            return false;
+            Debug.Log(input + " " + message);
+            if (BreakOnFilter)
+            {
+                Debug.Break();
+            }
+            return true;
         }
 
 
@@ -49,4 +63,3 @@ namespace Caldavo
         #endregion
     }
 }
-#pragma warning restore 0414

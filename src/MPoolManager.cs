@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace Caldavo
@@ -216,8 +217,11 @@ namespace Caldavo
 
         internal MVoice[] GetVoices(MPlayable input)
         {
-            
-            return null;
+            if (objectVoices.ContainsKey(input))
+            {
+                return objectVoices[input].ToArray();
+            }
+            return new MVoice[0];
         }
 
         /// <summary>
@@ -253,6 +257,10 @@ namespace Caldavo
             _vVirtual.RemoveObject(input);
             _vActive.RemoveObject(input);
             input.SetStatus(MUtil.PoolState.Available);
+            foreach (HashSet<MVoice> voices in objectVoices.Values)
+            {
+                voices.Remove(input);
+            }
             return _vAvailable.PutObject(input);
         }
 
@@ -261,6 +269,14 @@ namespace Caldavo
             _vVirtual.RemoveObject(input);
             _vAvailable.RemoveObject(input);
             input.SetStatus(MUtil.PoolState.Active);
+            if (input.ParentSound != null)
+            {
+                if (!objectVoices.ContainsKey(input.ParentSound))
+                {
+                    objectVoices.Add(input.ParentSound, new HashSet<MVoice>());
+                }
+                objectVoices[input.ParentSound].Add(input);
+            }
             return _vActive.PutObject(input);
         }
 

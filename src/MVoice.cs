@@ -31,6 +31,11 @@ namespace Caldavo {
 		/// </summary>
 		private bool _followActionTriggered;
 
+		/// <summary>
+		/// A paused voice stays virtual and holds its playback position until UnPause.
+		/// </summary>
+		private bool _paused;
+
 		private Vector3 _position = new Vector3(0, 0, 0);
 
 		//values modified by realtime modifiers
@@ -197,6 +202,7 @@ namespace Caldavo {
 			_leadInActionTriggered = false;
 			_followAction = null;
 			_followActionTriggered = false;
+			_paused = false;
 
 			//clear cached data
 
@@ -294,11 +300,13 @@ namespace Caldavo {
 			if(fadeTime < 0 || (_fadeOut <= 0 && _fadeOut < fadeTime))
 				fadeTime = _fadeOut;
 
+			_paused = true;
 			RemoveChild(fadeTime);
 			MPoolManager.Instance.SetVoiceVirtual(this);
 		}
 
 		internal void UnPause(float fadeTime = -1) {
+			_paused = false;
 			//assign final fadeIn values
 			if(_fadeIn > fadeTime || fadeTime < 0) fadeTime = _fadeIn;
 
@@ -475,7 +483,7 @@ namespace Caldavo {
 					return -1;
 				}
 			}
-			else {
+			else if(!_paused) {
 				//add realtime advancement to playback position
 				_playbackPosition += advancement;
 			}
@@ -559,7 +567,7 @@ namespace Caldavo {
 				// A virtual voice may not steal a source of equal priority, but an active one may.
 				switch(Status) {
 					case MUtil.PoolState.Virtual:
-						if(GetChild(false) == null) return;
+						if(_paused || GetChild(false) == null) return;
 						UnPause();
 						MPoolManager.Instance.SetVoiceActive(this);
 						break;

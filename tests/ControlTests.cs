@@ -39,6 +39,46 @@ namespace Caldavo.Tests
         }
 
         [Fact]
+        public void Pause_holds_the_voices_silent_at_their_position_until_UnPause()
+        {
+            Start();
+            MHandle handle = Sound().Play(Vector3.zero);
+            Step(3);
+
+            handle.Pause();
+            Step(5);
+            Assert.Empty(Playing());
+            handle.UnPause();
+            Step();
+            Assert.Equal(0.4f, Playing()[0].time, 3);
+        }
+
+        [Fact]
+        public void Stop_objects_stop_the_oldest_the_youngest_or_all_voices_of_their_target()
+        {
+            Start();
+            MSound target = Sound();
+            MHandle oldest = target.Play(Vector3.zero);
+            Step();
+            MHandle middle = target.Play(Vector3.zero);
+            Step();
+            MHandle youngest = target.Play(Vector3.zero);
+            Step();
+
+            Assert.True(MCoreLogic.Stop(target, MUtil.StopMode.oldest));
+            Assert.True(MCoreLogic.Stop(target, MUtil.StopMode.youngest));
+            Assert.False(oldest.HasInstance || youngest.HasInstance);
+            Assert.True(middle.HasInstance);
+
+            MStop stop = ScriptableObject.CreateInstance<MStop>();
+            stop.Target = target;
+            Assert.Null(stop.Play(Vector3.zero));
+            Step();
+            AssertAllPooled();
+            Assert.False(MCoreLogic.Stop(target, MUtil.StopMode.all));
+        }
+
+        [Fact]
         public void Rtpc_values_move_volume_pitch_and_filters_through_their_curves()
         {
             Start();
@@ -96,6 +136,28 @@ namespace Caldavo.Tests
             Step(2);
             Assert.Equal(2, Playing().Count);
             Assert.All(Playing(), s => Assert.Equal(0.6f, s.time, 3));
+        }
+
+        [Fact]
+        public void Sound_voice_limit_stops_the_oldest_or_keeps_the_new_voice_silent()
+        {
+            Start();
+            MSound sound = Sound();
+            sound.AdvancedProp = new MAdvancedProp { MaxVoices = 2, DestroyOldest = true };
+            MHandle first = sound.Play(Vector3.zero);
+            Step();
+            sound.Play(Vector3.zero);
+            Step();
+            sound.Play(Vector3.zero);
+            Step();
+            Assert.False(first.HasInstance);
+            Assert.Equal(2, Playing().Count);
+
+            sound.AdvancedProp.DestroyOldest = false;
+            sound.Play(Vector3.zero);
+            Step();
+            Assert.Equal(2, Playing().Count);
+            Assert.Single(Pools._vVirtual.GetObjects());
         }
 
         [Fact]

@@ -21,6 +21,8 @@ namespace Caldavo.Tests
             typeof(MPoolManager).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             typeof(MInstance).GetField("_panDebth", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, -1f);
             MListener.CameraPositionChanged = null;
+            MDebug.SoundFilter = string.Empty;
+            MDebug.BreakOnFilter = false;
 
             new GameObject("Main Camera").AddComponent<Camera>();
             GameObject audio = new GameObject("Audio");

@@ -34,6 +34,22 @@ namespace Caldavo.Tests
         }
 
         [Fact]
+        public void Start_hands_each_new_child_object_to_the_component_callback()
+        {
+            int children = 0;
+            MChild.MChildComponentCallback = go => children++;
+            try
+            {
+                Start(c => { c.MinVoiceCount = 3; c.VoiceBuffer = 3; });
+            }
+            finally
+            {
+                MChild.MChildComponentCallback = null;
+            }
+            Assert.Equal(3, children);
+        }
+
+        [Fact]
         public void Play_at_a_position_plays_the_clip_then_returns_everything_to_the_pools()
         {
             Start();
@@ -118,7 +134,7 @@ namespace Caldavo.Tests
             root.PItems[0].Content.name = "a";
             ((MSound)root.PItems[0].Content).SpatialProp = null;
 
-            root.Play(new Vector3(0, 0, 0.5f));
+            root.Play(new Vector3(0, 0, 5));
             Step();
 
             Assert.Equal(2, Playing().Count);
@@ -126,7 +142,34 @@ namespace Caldavo.Tests
             Assert.Equal(0.5f, a.volume, 3);
             Assert.Equal(1000f, a.GetComponent<AudioLowPassFilter>().cutoffFrequency);
             Assert.True(a.bypassEffects);
-            Assert.Equal(0.1f, Playing("bare").volume, 3);
+            Assert.Equal(0.1f * 0.2f, Playing("bare").volume, 3);
+        }
+
+        [Fact]
+        public void Containers_hand_rolloff_distances_and_mixer_group_down_to_deeper_levels()
+        {
+            Start();
+            MSound linear = Sound(10, "linear");
+            linear.SpatialProp = new MSpatialProp { RollOff = MDistanceAttenuation.Rolloff.Linear, MaxDistance = 11 };
+            MContainer plain = Asset<MContainer>(linear);
+            MContainer logarithmic = Asset<MContainer>(linear);
+            logarithmic.SpatialProp = new MSpatialProp();
+            MMixerGroup group = ScriptableObject.CreateInstance<MMixerGroup>();
+            group.VolumeLinear = 0.5f;
+            MSound inner = Sound(10, "inner");
+            inner.SpatialProp = null;
+            MContainer grouped = Asset<MContainer>(inner);
+            grouped.SpatialProp = new MSpatialProp { MinDistance = 10 };
+            grouped.OutputGroup = group;
+
+            plain.Play(new Vector3(0, 0, 6)).Stop(0);
+            logarithmic.Play(new Vector3(0, 0, 6));
+            grouped.Play(new Vector3(0, 0, 5));
+            Step();
+
+            Assert.Equal(0.5f, Playing("linear").volume, 3);
+            Assert.Equal(0.5f, Playing("inner").volume, 3);
+            Assert.Equal(1, group.VoiceCount);
         }
 
         [Fact]

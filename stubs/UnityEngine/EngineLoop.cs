@@ -100,6 +100,7 @@ namespace UnityEngine
             Sources.Clear();
             _coroutines.Clear();
             Gizmos.Drawn.Clear();
+            Debug.Messages.Clear();
         }
 
         internal static void Run(Coroutine c)
