@@ -23,6 +23,7 @@ namespace Caldavo.Tests
             MListener.CameraPositionChanged = null;
             MDebug.SoundFilter = string.Empty;
             MDebug.BreakOnFilter = false;
+            Extended.MFlatPanning.DynamicDistanceFactor = 1;
 
             new GameObject("Main Camera").AddComponent<Camera>();
             GameObject audio = new GameObject("Audio");

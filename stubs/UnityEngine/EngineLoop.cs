@@ -53,7 +53,7 @@ namespace UnityEngine
 
         /// <summary>
         /// Advances time and every playing AudioSource with it, calls Start once then Update on
-        /// live behaviours, and resumes coroutines whose wait is over.
+        /// live behaviours, resumes coroutines whose wait is over, and renders every camera.
         /// </summary>
         public static void Step(float deltaTime)
         {
@@ -86,6 +86,9 @@ namespace UnityEngine
                     Run(c);
                 }
             }
+
+            foreach (Camera camera in Object.FindObjectsOfType<Camera>())
+                camera.Render();
         }
 
         /// <summary>
