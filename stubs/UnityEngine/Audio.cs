@@ -52,16 +52,6 @@ namespace UnityEngine
             time = 0;
         }
 
-        public void Pause()
-        {
-            isPlaying = false;
-        }
-
-        public void UnPause()
-        {
-            isPlaying = clip != null;
-        }
-
         /// <summary>
         /// Time grows by deltaTime × pitch; at the clip's end it wraps when looping, else stops.
         /// </summary>

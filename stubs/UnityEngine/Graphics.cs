@@ -91,14 +91,7 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
-        public int width, height, depth;
-
-        public RenderTexture(int width, int height, int depth)
-        {
-            this.width = width;
-            this.height = height;
-            this.depth = depth;
-        }
+        public RenderTexture(int width, int height, int depth) { }
     }
 
     public class Shader : Object { }
@@ -106,12 +99,8 @@ namespace UnityEngine
     public class Material : Object
     {
         private readonly Dictionary<string, Texture> _textures = new Dictionary<string, Texture>();
-        public Shader shader { get; private set; }
 
-        public Material(Shader shader)
-        {
-            this.shader = shader;
-        }
+        public Material(Shader shader) { }
 
         public void SetTexture(string name, Texture value) { _textures[name] = value; }
 
