@@ -315,9 +315,8 @@ namespace Caldavo
             }
 
             // Probability is taken as a percentage; 100 or more always plays. Random.Range(int,
-            // int) excludes 100, so with <= a probability of 0 still passes 1 time in 100 (roll
-            // 0), and 50 passes 51 times in 100.
-            if (input.Probability >= 100 || Random.Range(0, 100) <= input.Probability)
+            // int) rolls 0 to 99, so a probability of 0 never passes and 50 passes 50 times in 100.
+            if (input.Probability >= 100 || Random.Range(0, 100) < input.Probability)
             {
                 if (input is MSound)
                 {
@@ -400,9 +399,10 @@ namespace Caldavo
 
                     if (index == -1)
                     {
-                        // The early returns here leave the sound on the hierarchy stack, because
-                        // HierarchyRemove runs only at the end of the method.
+                        // The early returns take the sound off the hierarchy stack as the end of
+                        // the method does.
                         voice.Stop();
+                        HierarchyRemove(input);
                         return null;
                     }
 
@@ -411,6 +411,7 @@ namespace Caldavo
                     if (tempClip == null)
                     {
                         voice.Stop();
+                        HierarchyRemove(input);
                         return null;
                     }
                     // Item volume is stored in decibels and converted to a linear gain. The gains
@@ -464,7 +465,7 @@ namespace Caldavo
                         minDistance = AccumMinDist();
                         maxDistance = AccumMaxDist();
                         hrtf = AccumHrtf();
-                        spread = 0.0f;
+                        spread = AccumSpread();
                         doppler = AccumDoppler();
                     }
 
@@ -571,18 +572,11 @@ namespace Caldavo
 
             float itemVolume = 1.0f;
             MUtil.PlayMode playMode = input.Playmode;
+            int count = playMode == MUtil.PlayMode.Blending ? input.PItems.Count : 1;
 
-            if (playMode == MUtil.PlayMode.Blending)
+            for (int i = 0; i < count; i++)
             {
-                for (int i = 0; i < input.PItems.Count; i++)
-                {
-                    itemVolume = MUtil.DecibelToLinear(input.PItems[i].Volume);
-                    RunLogic(input.PItems[i].Content as MObject, itemVolume * volume, pitch);
-                }
-            }
-            else
-            {
-                int index = MUtil.PlaylistLogic(input);
+                int index = playMode == MUtil.PlayMode.Blending ? i : MUtil.PlaylistLogic(input);
 
                 // A negative index from PlaylistLogic means no item was chosen; obj then stays
                 // null and nothing plays.
@@ -1058,7 +1052,7 @@ namespace Caldavo
         }
 
         /// <summary>
-        /// Returns 0 with no overriding level, while the local default in RunSound is 1.
+        /// Returns 1 with no overriding level, as the local default in RunSound.
         /// </summary>
         private static float AccumDoppler()
         {
@@ -1072,7 +1066,7 @@ namespace Caldavo
                     }
                 }
             }
-            return 0.0f;
+            return 1.0f;
         }
 
         private static float AccumReverbMix()

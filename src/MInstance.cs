@@ -531,6 +531,7 @@ namespace Caldavo
 				{
 					voice.SetVolume(_volumeOverride);
 					voice.SetPitch(_pitchOverride);
+					voice.SetInstancePanning(_panningPosition);
 					voice.RealTimeUpdate();
 				}
 			}

@@ -70,13 +70,14 @@ namespace Caldavo
 
             if (inst != null)
             {
+                var handle = new MHandle(inst);
                 // The caller's delay adds to the asset's own fixed and random delay.
                 var playDelay = _delayTime + delayTime;
                 if (playDelay > 0)
-                    MDelay.Instance.StartCoroutine(Delay(playDelay, inst));
+                    MDelay.Instance.StartCoroutine(Delay(playDelay, handle));
                 else
                     inst.Play(-1);
-                return new MHandle(inst);
+                return handle;
             }
             return null;
         }
@@ -87,12 +88,13 @@ namespace Caldavo
 
             if (inst != null)
             {
+                var handle = new MHandle(inst);
                 var playDelay = _delayTime + delayTime;
                 if (playDelay > 0)
-                    MDelay.Instance.StartCoroutine(Delay(playDelay, inst));
+                    MDelay.Instance.StartCoroutine(Delay(playDelay, handle));
                 else
                     inst.Play(-1);
-                return new MHandle(inst);
+                return handle;
             }
             return null;
         }
@@ -103,23 +105,25 @@ namespace Caldavo
 
             if (inst != null)
             {
+                var handle = new MHandle(inst);
                 var playDelay = _delayTime + delayTime;
                 if (playDelay > 0)
-                    MDelay.Instance.StartCoroutine(Delay(playDelay, inst));
+                    MDelay.Instance.StartCoroutine(Delay(playDelay, handle));
                 else
                     inst.Play(-1);
-                 return new MHandle(inst);
+                 return handle;
             }
             return null;
         }
 
         /// <summary>
         /// The wait object comes from the shared cache, so repeated equal delays reuse one object.
+        /// A handle stopped during the wait has lost its instance, and nothing starts.
         /// </summary>
-        IEnumerator Delay(float time, MInstance inst)
+        IEnumerator Delay(float time, MHandle handle)
         {
             yield return MYielders.Get(time);
-            inst.Play(-1);
+            handle.Play(-1);
         }
     }
 }

@@ -179,6 +179,7 @@ namespace Caldavo
                 MDebug.LogWarning("Instance stealing not implemented!");
             }
             instance.SetStatus(MUtil.PoolState.InTransition);
+            instance.SetPriority(priority);
             return instance;
         }
 

@@ -272,7 +272,7 @@ namespace Caldavo {
 
 		/// <summary>
 		/// A fadeTime of 0 stops at once. A negative fadeTime also triggers the follow action and
-		/// uses the voice's own fade-out.
+		/// uses the voice's own fade-out; a positive one is cut to that fade-out when it is shorter.
 		/// </summary>
 		internal void Stop(float fadeTime = -1) {
 			if(fadeTime == 0) {
@@ -281,7 +281,7 @@ namespace Caldavo {
 			}
 			//trigger follow action
 			if(fadeTime < 0) TriggerFollowAction();
-			if(fadeTime < 0 || (_fadeOut <= 0 && _fadeOut < fadeTime))
+			if(fadeTime < 0 || (_fadeOut > 0 && _fadeOut < fadeTime))
 				fadeTime = _fadeOut;
 
 			// Negative fade times are passed to the child as 0.
@@ -297,7 +297,7 @@ namespace Caldavo {
 		}
 
 		internal void Pause(float fadeTime = -1) {
-			if(fadeTime < 0 || (_fadeOut <= 0 && _fadeOut < fadeTime))
+			if(fadeTime < 0 || (_fadeOut > 0 && _fadeOut < fadeTime))
 				fadeTime = _fadeOut;
 
 			_paused = true;
@@ -330,7 +330,7 @@ namespace Caldavo {
 			if(_leadInActionTriggered || _leadInAction == null || _leadInAction.Content == null)
 				return false;
 			//if the lead in action is looping, abort
-			if(_leadInAction.Content is MPlayable && (_leadInAction.Content as MPlayable).AudioProp.Looping) {
+			if(_leadInAction.Content is MPlayable && (_leadInAction.Content as MPlayable).AudioProp != null && (_leadInAction.Content as MPlayable).AudioProp.Looping) {
 				Debug.LogError("Looping leadIn Action detected! Aborting! (" + ParentSound.name + ")");
 				return false;
 			}
@@ -391,6 +391,7 @@ namespace Caldavo {
 		internal void SetHrtf(bool hrtf) {
 			if(_hrtf == hrtf) return;
 			_hrtf = hrtf;
+			if(_child != null) _child.Hrtf = _hrtf;
 		}
 
 		internal void SetProperties(
@@ -694,8 +695,8 @@ namespace Caldavo {
 
 			_child = null;
 			ChildTransform = null;
-			//if voice is finished, stop if not looping
-			if(Clip == null || (!Loop && ((Clip.length - (_playbackPosition > 0 ? _playbackPosition : 0)) / _cachedPitch < 2)
+			//if voice is finished, stop if not looping; a paused voice holds what it has left
+			if(Clip == null || (!_paused && !Loop && ((Clip.length - (_playbackPosition > 0 ? _playbackPosition : 0)) / _cachedPitch < 2)
 			 && (Status == MUtil.PoolState.Active || Status == MUtil.PoolState.Virtual))) StopImmediate();
 		}
 

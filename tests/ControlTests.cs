@@ -13,17 +13,24 @@ namespace Caldavo.Tests
         public void Handle_controls_volume_position_priority_parameter_and_merging()
         {
             Start();
-            MHandle handle = Sound(10, "a").Play(new Vector3(0, 0, 0.5f));
+            MSound sound = Sound(10, "a");
+            sound.AdvancedProp = new MAdvancedProp { Priority = 200 };
+            MHandle handle = sound.Play(new Vector3(0, 0, 0.5f));
             Step(3);
+            Assert.Equal(200, handle.GetPriority());
 
             handle.SetVolume(0.5f);
             handle.SetPosition(new Vector3(0, 0, 4));
             handle.SetPriority(5);
             handle.InputParameter = 0.75f;
+            handle.SetPanning(-0.5f);
+            handle.SetHrtf(true);
             Step();
             AudioSource source = Playing("a");
             Assert.Equal(0.5f * 0.25f, source.volume, 3);
             Assert.Equal(new Vector3(0, 0, 4), source.transform.position);
+            Assert.Equal(-0.5f, source.panStereo);
+            Assert.True(source.spatialize);
             Assert.Equal(5, handle.GetPriority());
             Assert.Equal(0.75f, MRtpcManager.GetInstanceParameter(handle._instance));
             Assert.Equal(0.4f, handle.Age, 3);
@@ -42,7 +49,7 @@ namespace Caldavo.Tests
         public void Pause_holds_the_voices_silent_at_their_position_until_UnPause()
         {
             Start();
-            MHandle handle = Sound().Play(Vector3.zero);
+            MHandle handle = Sound(1.5f).Play(Vector3.zero);
             Step(3);
 
             handle.Pause();
@@ -51,6 +58,29 @@ namespace Caldavo.Tests
             handle.UnPause();
             Step();
             Assert.Equal(0.4f, Playing()[0].time, 3);
+            Step(12);
+            AssertAllPooled();
+        }
+
+        [Fact]
+        public void Stop_and_Pause_fade_over_the_time_asked_on_a_sound_without_a_fade_out()
+        {
+            Start();
+            MHandle paused = Sound(10, "paused").Play(new Vector3(0, 0, 0.5f));
+            MHandle stopped = Sound(10, "stopped").Play(new Vector3(0, 0, 0.5f));
+            Step();
+
+            paused.Pause(0.5f);
+            stopped.Stop(1);
+            Step(2);
+            Assert.Equal(0.6f, Playing("paused").volume, 3);
+            Assert.Equal(0.8f, Playing("stopped").volume, 3);
+            Step(4);
+            Assert.Null(Playing("paused"));
+            Assert.Equal(0.4f, Playing("stopped").volume, 3);
+            paused.Stop(0);
+            Step(5);
+            AssertAllPooled();
         }
 
         [Fact]

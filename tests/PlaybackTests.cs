@@ -66,6 +66,7 @@ namespace Caldavo.Tests
             Assert.Equal(2f, source.pitch, 3);
             Assert.False(source.loop);
             Assert.Equal(1f, source.spatialBlend);
+            Assert.Equal(1f, source.dopplerLevel);
             Assert.Equal(new Vector3(3, 0, 4), source.transform.position);
 
             Step(6);
@@ -118,6 +119,18 @@ namespace Caldavo.Tests
             Assert.Empty(Playing());
             Step(2);
             Assert.Single(Playing());
+
+            // A handle stopped during its delay starts nothing, not even the next sound to take
+            // its pooled instance.
+            handle.Stop(0);
+            sound.Play(Vector3.zero).Stop(0);
+            MSound later = Sound(10, "later");
+            later.PlaybackDelay = 1;
+            later.Play(Vector3.zero);
+            Step(5);
+            Assert.Empty(Playing());
+            Step(6);
+            Assert.NotNull(Playing("later"));
         }
 
         [Fact]
@@ -126,23 +139,28 @@ namespace Caldavo.Tests
             Start();
             MContainer inner = Asset<MContainer>();
             inner.PItems.Add(new MPlayableItem { Content = Clip(10, "bare"), Volume = -20 });
-            MContainer root = Asset<MContainer>(Sound(10, "a"), inner);
+            MSound noClip = Sound(10, "none");
+            noClip.PItems[0].Content = null;
+            MContainer root = Asset<MContainer>(noClip, Sound(10, "a"), inner);
+            root.PItems.Add(new MPlayableItem { Content = Clip(10, "clip"), Volume = -6.0206f });
             root.Playmode = MUtil.PlayMode.Blending;
-            root.PItems[0].Volume = -6.0206f;
+            root.PItems[1].Volume = -6.0206f;
             root.SpatialProp = new MSpatialProp { MinDistance = 10, RollOff = MDistanceAttenuation.Rolloff.Linear };
-            root.AdvancedProp = new MAdvancedProp { Lpf = true, LpfFrequency = 1000, BypassFx = true };
-            root.PItems[0].Content.name = "a";
-            ((MSound)root.PItems[0].Content).SpatialProp = null;
+            root.AdvancedProp = new MAdvancedProp { Lpf = true, LpfFrequency = 1000, BypassFx = true, Spread = 90 };
+            ((MSound)root.PItems[1].Content).SpatialProp = null;
 
+            Assert.Null(noClip.Play(Vector3.zero));
             root.Play(new Vector3(0, 0, 5));
             Step();
 
-            Assert.Equal(2, Playing().Count);
+            Assert.Equal(3, Playing().Count);
             AudioSource a = Playing("a");
             Assert.Equal(0.5f, a.volume, 3);
             Assert.Equal(1000f, a.GetComponent<AudioLowPassFilter>().cutoffFrequency);
             Assert.True(a.bypassEffects);
+            Assert.Equal(90f, a.spread);
             Assert.Equal(0.1f * 0.2f, Playing("bare").volume, 3);
+            Assert.Equal(0.5f * 0.2f, Playing("clip").volume, 3);
         }
 
         [Fact]
@@ -178,7 +196,6 @@ namespace Caldavo.Tests
             Start();
             MSound main = Sound(1, "main");
             MSound lead = Sound(0.5f, "lead");
-            lead.AudioProp = new MAudioProp();
             main.AdvancedProp = new MAdvancedProp
             {
                 LeadInAction = new MPlayableItem { Content = lead },

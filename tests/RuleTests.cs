@@ -96,6 +96,23 @@ namespace Caldavo.Tests
         }
 
         [Fact]
+        public void Probability_0_never_plays_and_100_always_does()
+        {
+            Start();
+            MSound never = Sound(10, "never");
+            never.Probability = 0;
+            MContainer blending = Asset<MContainer>(never, Sound(10, "always"));
+            blending.Playmode = MUtil.PlayMode.Blending;
+            for (int i = 0; i < 500; i++)
+            {
+                Assert.Null(never.Play(Vector3.zero));
+                MHandle handle = blending.Play(Vector3.zero);
+                Assert.Equal(1, handle._instance.GetVoiceCount());
+                handle.Stop(0);
+            }
+        }
+
+        [Fact]
         public void Fades_ramp_the_volume_and_a_faded_out_child_ends_in_the_pool()
         {
             Start();
