@@ -226,18 +226,13 @@ namespace Caldavo
         }
 
         /// <summary>
-        /// Returns 0 whenever no voice was active at the last Update, even if objectVoices still
-        /// has entries.
+        /// The input's voices that play, that is hold a child; virtual ones are not counted.
         /// </summary>
         internal int GetVoiceCount(MPlayable input)
         {
-            if(activePoolCache.Count == 0)
-            {
-                return 0;
-            }
             if (objectVoices.ContainsKey(input))
             {
-                return objectVoices[input].Count;
+                return objectVoices[input].Count(v => v.HasChild);
             }
             return 0;
         }
@@ -270,13 +265,18 @@ namespace Caldavo
             _vVirtual.RemoveObject(input);
             _vAvailable.RemoveObject(input);
             input.SetStatus(MUtil.PoolState.Active);
-            if (input.ParentSound != null)
+            // A voice is filed by its sound and by the root that was played, so both can stop it.
+            foreach (MPlayable key in new[] { input.ParentSound, input.ParentObject as MPlayable })
             {
-                if (!objectVoices.ContainsKey(input.ParentSound))
+                if (key == null)
                 {
-                    objectVoices.Add(input.ParentSound, new HashSet<MVoice>());
+                    continue;
                 }
-                objectVoices[input.ParentSound].Add(input);
+                if (!objectVoices.ContainsKey(key))
+                {
+                    objectVoices.Add(key, new HashSet<MVoice>());
+                }
+                objectVoices[key].Add(input);
             }
             return _vActive.PutObject(input);
         }

@@ -118,7 +118,7 @@ namespace Caldavo
                             break;
 
                         case Parameters.RTPC:
-                            curVal = _rtpcValues[mod.RtpcHash];
+                            curVal = GetVal(mod, voice.ParentInstance);
                             break;
 
                         case Parameters.NONE:
@@ -306,7 +306,10 @@ namespace Caldavo
                     {
                         _rtpcValues.Add(mod.RtpcHash, new RtpcValue(mod.RtpcHash));
                     }
-                    return _rtpcValues[mod.RtpcHash];
+                    // An item left at hash 0 names no RTPC, and callers skip the null.
+                    RtpcValue rtpc;
+                    _rtpcValues.TryGetValue(mod.RtpcHash, out rtpc);
+                    return rtpc;
 
                 default:
                     return null;

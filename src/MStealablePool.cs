@@ -55,8 +55,8 @@ namespace Caldavo
         /// <summary>
         /// Takes only objects whose priority value is above the request, or equal to it when
         /// stealSamePriority is set. For example, a request at 10 can take 12 but not 10. Keys are
-        /// scanned in dictionary enumeration order, and the scan stops at the first key below the
-        /// request.
+        /// scanned from the highest value (the least important) down, and the scan stops at the
+        /// first key below the request.
         /// </summary>
         public MPoolable StealObject(byte priority, bool stealSamePriority)
         {
@@ -74,6 +74,7 @@ namespace Caldavo
             {
                 return null;
             }
+            priorityList.Sort((a, b) => b.CompareTo(a));
             MPoolable victim = null;
             byte victimPriorityHash = 255;
             bool found = false;

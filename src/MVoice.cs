@@ -315,6 +315,7 @@ namespace Caldavo {
 				return;
 			}
 
+			_child.Position = _position;
 			_child.TimeStamp = TimeStamp;
 			// Playback resumes at the stored position with the same fade-in rule as Play.
 			_child.UnPause(_playbackPosition, fadeTime);
@@ -527,7 +528,7 @@ namespace Caldavo {
 			if(Status == MUtil.PoolState.Available) return;
 
 			if(Group != null) {
-				_groupVolume = Group.VolumeLinear;
+				_groupVolume = Group.Mute ? 0 : Group.VolumeLinear;
 			}
 
 			float newVolume = _outputVolume;
@@ -548,10 +549,6 @@ namespace Caldavo {
 				hasChanged = true;
 				_cachedPitch = _outputPitch;
 			}
-
-			// Filters away from the neutral 22000 Hz low-pass and 10 Hz high-pass are re-sent
-			// every update, even if volume and pitch are unchanged.
-			if(lpfFreq < 22000 || hpfFreq > 10) hasChanged = true;
 
 			//too quiet, mute
 			if(_cachedVolume <= MManager.Config.CullingVolumeLinear || _cachedPitch <= 0) {
@@ -585,16 +582,14 @@ namespace Caldavo {
 				}
 			}
 
-			//if changes, apply changes to child
-			if(!hasChanged) return;
+			//if changes, apply changes to child; filters follow the RTPC back to neutral too
+			if(!hasChanged && _child.LpfFreq == lpfFreq && _child.HpfFreq == hpfFreq) return;
 			_child.Volume = _cachedVolume;
 			_child.Pitch = _cachedPitch;
-			if(lpfFreq < 22000 || hpfFreq > 10) {
-				_child.LpfFreq = lpfFreq;
-				_child.LpfQ = _lpfQ;
-				_child.HpfFreq = hpfFreq;
-				_child.HpfQ = _hpfQ;
-			}
+			_child.LpfFreq = lpfFreq;
+			_child.LpfQ = _lpfQ;
+			_child.HpfFreq = hpfFreq;
+			_child.HpfQ = _hpfQ;
 		}
 
 		private MChild GetChild(bool stealSamePriority) {
@@ -622,9 +617,10 @@ namespace Caldavo {
 					var voices = MPoolManager.Instance.GetVoices(ParentSound);
 					if(ParentSound.AdvancedProp.DestroyOldest) {
 						MVoice oldestVoice = null;
-						// The voice with the smallest TimeStamp is treated as the oldest and is
-						// stopped with its follow action.
+						// The playing voice with the smallest TimeStamp is treated as the oldest and
+						// is stopped with its follow action.
 						for(int i = voices.Length - 1; i >= 0; i--) {
+							if(!voices[i].HasChild) continue;
 							if(oldestVoice == null) {
 								oldestVoice = voices[i];
 								continue;

@@ -87,7 +87,8 @@ namespace Caldavo.Tests
         public void Stop_objects_stop_the_oldest_the_youngest_or_all_voices_of_their_target()
         {
             Start();
-            MSound target = Sound();
+            MSound sound = Sound();
+            MContainer target = Asset<MContainer>(sound);
             MHandle oldest = target.Play(Vector3.zero);
             Step();
             MHandle middle = target.Play(Vector3.zero);
@@ -101,7 +102,7 @@ namespace Caldavo.Tests
             Assert.True(middle.HasInstance);
 
             MStop stop = ScriptableObject.CreateInstance<MStop>();
-            stop.Target = target;
+            stop.Target = sound;
             Assert.Null(stop.Play(Vector3.zero));
             Step();
             AssertAllPooled();
@@ -121,11 +122,18 @@ namespace Caldavo.Tests
             sound.RtpcProp.Items.Add(new MModulationItem { Input = MRtpcManager.Parameters.RTPC, RtpcHash = tone, Output = MRtpcManager.Targets.lpf, Curve = AnimationCurve.Linear(0, 22000, 1, 1000), TriggerOnly = true });
             MRtpcManager.SetRtpc(tone, 1);
 
+            MSound filtered = Sound(10, "filtered");
+            filtered.RtpcProp = new MRtpcProp();
+            filtered.RtpcProp.Items.Add(new MModulationItem { Input = MRtpcManager.Parameters.RTPC, RtpcHash = level, Output = MRtpcManager.Targets.hpf, Curve = AnimationCurve.Linear(0, 10, 1, 260) });
+            filtered.RtpcProp.Items.Add(new MModulationItem { Input = MRtpcManager.Parameters.RTPC, Curve = AnimationCurve.Linear(0, -20, 1, -20) });
+
             MHandle handle = sound.Play(new Vector3(0, 0, 0.5f));
+            filtered.Play(new Vector3(0, 0, 0.5f));
             Step();
-            AudioSource source = Playing()[0];
+            AudioSource source = Playing("clip");
             Assert.Equal(1f, source.volume, 3);
             Assert.Equal(1000f, source.GetComponent<AudioLowPassFilter>().cutoffFrequency, 1);
+            Assert.Equal(1f, Playing("filtered").volume, 3);
 
             MRtpcDict.SetValue(level, 1);
             handle.InputParameter = 1;
@@ -134,6 +142,11 @@ namespace Caldavo.Tests
             Assert.Equal(0.1f, source.volume, 3);
             Assert.Equal(2f, source.pitch, 3);
             Assert.Equal(1000f, source.GetComponent<AudioLowPassFilter>().cutoffFrequency, 1);
+            Assert.Equal(260f, Playing("filtered").GetComponent<AudioHighPassFilter>().cutoffFrequency, 1);
+
+            MRtpcDict.SetValue(level, 0);
+            Step(2);
+            Assert.Equal(10f, Playing("filtered").GetComponent<AudioHighPassFilter>().cutoffFrequency, 1);
         }
 
         [Fact]
@@ -148,7 +161,7 @@ namespace Caldavo.Tests
             low.Play(Vector3.zero);
             Step();
 
-            MHandle winner = high.Play(Vector3.zero);
+            MHandle winner = high.Play(new Vector3(0, 0, 1));
             Step();
             Assert.NotNull(Playing("high"));
             Assert.Single(Pools._vVirtual.GetObjects());
@@ -156,6 +169,7 @@ namespace Caldavo.Tests
             winner.Stop(0);
             Step();
             Assert.Equal(2, Playing().FindAll(s => s.clip.name == "low").Count);
+            Assert.All(Playing(), s => Assert.Equal(Vector3.zero, s.transform.position));
             Assert.Empty(Pools._vVirtual.GetObjects());
 
             first.SetVolume(0);
@@ -169,25 +183,33 @@ namespace Caldavo.Tests
         }
 
         [Fact]
-        public void Sound_voice_limit_stops_the_oldest_or_keeps_the_new_voice_silent()
+        public void Sound_voice_limit_keeps_the_new_voice_silent_until_one_ends_or_stops_the_oldest()
         {
             Start();
             MSound sound = Sound();
-            sound.AdvancedProp = new MAdvancedProp { MaxVoices = 2, DestroyOldest = true };
+            sound.AdvancedProp = new MAdvancedProp { MaxVoices = 2 };
+            MHandle quiet = sound.Play(Vector3.zero);
+            quiet.SetVolume(0);
+            Step();
             MHandle first = sound.Play(Vector3.zero);
+            MHandle second = sound.Play(Vector3.zero);
+            MHandle third = sound.Play(Vector3.zero);
             Step();
-            sound.Play(Vector3.zero);
-            Step();
-            sound.Play(Vector3.zero);
-            Step();
-            Assert.False(first.HasInstance);
             Assert.Equal(2, Playing().Count);
+            Assert.Equal(2, Pools._vVirtual.Count);
 
-            sound.AdvancedProp.DestroyOldest = false;
-            sound.Play(Vector3.zero);
+            first.Stop(0);
             Step();
             Assert.Equal(2, Playing().Count);
-            Assert.Single(Pools._vVirtual.GetObjects());
+            Assert.Equal(1, Pools._vVirtual.Count);
+
+            // The oldest voice that plays is stopped, not the older one held silent.
+            sound.AdvancedProp.DestroyOldest = true;
+            sound.Play(Vector3.zero);
+            Step();
+            Assert.True(quiet.HasInstance);
+            Assert.NotEqual(second.HasInstance, third.HasInstance);
+            Assert.Equal(2, Playing().Count);
         }
 
         [Fact]
@@ -212,10 +234,13 @@ namespace Caldavo.Tests
             Assert.Null(Playing("a"));
             Assert.Single(Playing());
 
+            group.MaxVoices = 0;
             group.Mute = true;
-            group.StopOldestVoice();
             Step();
             Assert.Empty(Playing());
+            group.Mute = false;
+            Step();
+            Assert.Single(Playing());
         }
 
         [Fact]

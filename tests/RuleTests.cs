@@ -30,17 +30,21 @@ namespace Caldavo.Tests
         [Fact]
         public void Stealing_takes_a_lower_priority_and_an_equal_one_only_when_allowed()
         {
-            MVoice background = MVoice.CreateInstance();
-            background.SetPriority(200);
             MVoice dialogue = MVoice.CreateInstance();
             dialogue.SetPriority(100);
+            MVoice background = MVoice.CreateInstance();
+            background.SetPriority(200);
+            MVoice music = MVoice.CreateInstance();
+            music.SetPriority(150);
             MStealablePool pool = new MStealablePool();
-            pool.PutObject(background);
             pool.PutObject(dialogue);
+            pool.PutObject(background);
+            pool.PutObject(music);
             pool.UpdatePriorityDict();
 
             Assert.Null(pool.StealObject(200, false));
-            Assert.Same(background, pool.StealObject(100, false));
+            Assert.Same(background, pool.StealObject(140, false));
+            Assert.Same(music, pool.StealObject(100, false));
             Assert.Null(pool.StealObject(100, false));
             Assert.Same(dialogue, pool.StealObject(100, true));
         }
