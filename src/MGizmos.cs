@@ -62,7 +62,8 @@ namespace Caldavo
             // a third of the screen height.
             Gizmos.DrawLine(cam.ScreenToWorldPoint(center + new Vector2(MFlatPanning.UnitLength, cam.pixelHeight / 3)), cam.ScreenToWorldPoint(center + new Vector2(0, cam.pixelHeight / 3)));
 
-            Gizmos.DrawLine(ScreenPos(0.5f - ((MFlatPanning.UnitLength / 2f) / MFlatPanning.DynamicDistanceFactor), 0.7f), ScreenPos(0.5f + ((MFlatPanning.UnitLength / 2f) / MFlatPanning.DynamicDistanceFactor), 0.7f));
+            // The same length centred: UnitLength pixels over the screen width as a fraction.
+            Gizmos.DrawLine(ScreenPos(0.5f - ((MFlatPanning.UnitLength / 2f) / MFlatPanning.DynamicDistanceFactor) / cam.pixelWidth, 0.7f), ScreenPos(0.5f + ((MFlatPanning.UnitLength / 2f) / MFlatPanning.DynamicDistanceFactor) / cam.pixelWidth, 0.7f));
             Gizmos.color = new Color(1, 0, 0);
             float delt;
 

@@ -400,7 +400,7 @@ namespace Caldavo
 		/// custom positioning is achieved using code on <see cref="PositioningOverride"/>.
 		/// If PositioningOverride is not null, it is force enabled.
 		/// </summary>
-		internal bool UpdatePosition(bool force)
+		internal virtual bool UpdatePosition(bool force)
 		{
 			// A parented instance whose parent has been destroyed reports failure without moving
 			// any voice.

@@ -9,10 +9,20 @@ namespace Caldavo
 
 		public override void Pool()
 		{
-			// Reset also unsubscribes SimpleUpdatePosition from camera moves, but not
-			// UpdateQuadPosition, which SetVoices subscribed.
+			// Reset unsubscribes SimpleUpdatePosition from camera moves; UpdateQuadPosition, which
+			// SetVoices subscribed, is taken off here.
+			MListener.CameraPositionChanged -= UpdateQuadPosition;
 			Reset();
 			MPoolManager.Instance.SetInstanceAvailable(this);
+		}
+
+		/// <summary>
+		/// Every position update places the four voices around the listener.
+		/// </summary>
+		internal override bool UpdatePosition(bool force)
+		{
+			UpdateQuadPosition();
+			return true;
 		}
 
 		public static float OffsetFactor = 1;
@@ -34,12 +44,7 @@ namespace Caldavo
 				ListenerTransform = MListener.Instance.ListenerGameObject.transform;
 			}
 
-			// The empty override makes UpdatePosition always force voice updates, while the quad
-			// placement itself comes from UpdateQuadPosition.
-			PositioningOverride = QuadFakeUpdatePosition;
-
-			// SetPosition runs before _voices is replaced, so its forced update reaches the voices
-			// from the previous list.
+			// SetPosition runs before the voices join, so its forced update places none of them.
 			SetPosition(ListenerTransform.position);
 			MListener.CameraPositionChanged += UpdateQuadPosition;
 
@@ -50,9 +55,11 @@ namespace Caldavo
 			rlOffset = new Vector3(1, 0, 1) * OffsetFactor;
 			rrOffset = new Vector3(-1, 0, 1) * OffsetFactor;
 
-			// The caller's list is stored as it is, not copied, so later changes to that list
-			// change this instance's voices.
-			_voices = voiceInput;
+			// The voices join through AddVoice, so each one leaves the instance when it stops.
+			for (int i = 0; i < voiceInput.Count; i++)
+			{
+				AddVoice(voiceInput[i]);
+			}
 
 			UpdateQuadPosition();
 		}

@@ -255,14 +255,25 @@ namespace Caldavo.Tests
             quad.RL.Content = Clip(10, "rl");
             quad.RR.Content = Clip(10, "rr");
 
-            quad.Play(Vector3.zero);
+            MHandle handle = quad.Play(new Vector3(3, 0, 4));
             Step();
             Assert.Equal(4, Playing().Count);
+            Assert.Equal(new Vector3(1, 0, -1), Playing("fl").transform.position);
 
             Camera.main.transform.position = new Vector3(10, 0, 0);
-            Step();
+            Step(2);
             Assert.Equal(new Vector3(11, 0, -1), Playing("fl").transform.position);
             Assert.Equal(new Vector3(9, 0, 1), Playing("rr").transform.position);
+
+            handle.Stop();
+            Step(10);
+            Assert.False(handle.HasInstance);
+            AssertAllPooled();
+            Assert.Null(MListener.CameraPositionChanged);
+            Sound().Play(new Vector3(12, 0, 8));
+            Camera.main.transform.position = new Vector3(12, 0, 0);
+            Step();
+            Assert.Equal(new Vector3(12, 0, 8), Playing()[0].transform.position);
         }
     }
 }

@@ -41,6 +41,11 @@ namespace Caldavo.Tests
             enemy.transform.position = new Vector3(-2, 0, 0);
             Step();
             Assert.Equal(-0.195f, source.panStereo, 2);
+            bool onScreen;
+            MFlatPanning.GetAudioParameters(new Vector3(20, 0, 0), out _, out _, out onScreen);
+            Assert.False(onScreen);
+            MFlatPanning.GetAudioParameters(new Vector3(2, 0, 0), out _, out _, out onScreen);
+            Assert.True(onScreen);
 
             MManager.Config.DynamicDistanceFactor = true;
             MFlatPanning.DynamicDistanceFactor = 0.5f;
@@ -63,6 +68,8 @@ namespace Caldavo.Tests
             Gizmos.Drawn.Clear();
             MGizmos.DrawPanDepthGizmo();
             Assert.Equal(2 + 40 + 2 + 6, Gizmos.Drawn.Count);
+            Assert.Equal(960 - MFlatPanning.UnitLength / 2, cam.WorldToScreenPoint(Gizmos.Drawn[1].From).x, 2);
+            Assert.Equal(960 + MFlatPanning.UnitLength / 2, cam.WorldToScreenPoint(Gizmos.Drawn[1].To).x, 2);
             Gizmos.Shape depth = Gizmos.Drawn[42];
             Assert.Equal(new Color(1, 0, 1, 1), depth.Color);
             Assert.Equal(cam.ScreenToWorldPoint(new Vector3(0.75f * 1920, 0, 1.3f)), depth.From);

@@ -81,7 +81,8 @@ namespace Caldavo.Extended
             else
                 pan = Mathf.Clamp(px, -1, 1);
 
-            onScreen = xp >= 0 && xp <= 1 && yp >= 0 && yp <= 1;
+            // Read from the screen point itself, as xp and yp are clamped to 0..1.
+            onScreen = vp.x >= 0 && vp.x <= width && vp.y >= 0 && vp.y <= height;
 
             // This is the screen distance in world units. For example, 200 px with UnitLength 40
             // gives 5, which is then scaled by DistanceFactor.

@@ -40,13 +40,13 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Hands a new frame to OnRenderImage of the camera object's behaviours.
+        /// Hands a new frame to OnRenderImage of the camera object's enabled behaviours.
         /// </summary>
         public void Render()
         {
             RenderTexture source = new RenderTexture(pixelWidth, pixelHeight, 24);
             foreach (Component c in gameObject._components.ToArray())
-                if (c is MonoBehaviour)
+                if (c is MonoBehaviour && ((MonoBehaviour)c).enabled)
                     ((MonoBehaviour)c).SendMessage("OnRenderImage", source, targetTexture);
         }
     }
