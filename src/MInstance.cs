@@ -531,7 +531,6 @@ namespace Caldavo
 				{
 					voice.SetVolume(_volumeOverride);
 					voice.SetPitch(_pitchOverride);
-					voice.SetInstancePanning(_panningPosition);
 					voice.RealTimeUpdate();
 				}
 			}
@@ -601,6 +600,12 @@ namespace Caldavo
 
 			pan = Mathf.Clamp(pan, -_panDebth, _panDebth);
 			_panningPosition = pan;
+
+			// Playing voices take the new pan at once.
+			for (int i = _voices.Count - 1; i >= 0; --i)
+			{
+				_voices[i].SetInstancePanning(_panningPosition);
+			}
 		}
 
 		/// <summary>

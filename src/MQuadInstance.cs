@@ -64,12 +64,6 @@ namespace Caldavo
 			UpdateQuadPosition();
 		}
 
-		public static void QuadFakeUpdatePosition(MInstance inst, Vector3 position)
-		{
-			// Positioning of the quad voices is done in UpdateQuadPosition,
-			// which follows the listener instead of a parent transform.
-		}
-
 		public bool UpdateQuadPosition()
 		{
 			Position = ListenerTransform.position;
