@@ -250,7 +250,8 @@ namespace Caldavo
 
         /// <summary>
         /// Plays a bare clip. Without a parent instance it takes its own pooled instance and starts
-        /// it; with a parent instance the voice is only attached, and the caller starts playback.
+        /// it; with a parent instance the voice is only attached, the trigger's placement is kept,
+        /// and the caller starts playback.
         /// </summary>
         public static MInstance RunClip(AudioClip clip, Vector3 position, MInstance parentInstance = null, float volume = 1.0f, bool loop = false, float spacialBlend = 1.0f, AudioMixerGroup mixerGroup = null)
         {
@@ -259,7 +260,10 @@ namespace Caldavo
                 return null;
             }
 
-            SetPosition(position);
+            if (parentInstance == null)
+            {
+                SetPosition(position);
+            }
             // The result of SetInstance is not checked here, so TriggerClip and the code after it
             // expect _returnInstance to be non-null.
             SetInstance(0, parentInstance);
@@ -338,8 +342,7 @@ namespace Caldavo
                 }
                 else if (input is MQuadAmbience)
                 {
-                    // Quad ambience ignores the volume and pitch factors handed in from above.
-                    RunQaudAmbience(input as MQuadAmbience);
+                    RunQaudAmbience(input as MQuadAmbience, volumeFactor, pitchFactor);
                 }
                 else if (input is MStop)
                 {
@@ -596,9 +599,6 @@ namespace Caldavo
                         AudioMixerGroup mixerGroup = null;
                         MMixerGroup mGroup = null;
                         AccumMixerGroup(out mGroup, out mixerGroup);
-                        // RunClip calls SetPosition, which calls ResetPosition, so after this call
-                        // any parent transform and the 2D flag are lost for the rest of the
-                        // trigger.
                         RunClip(input.PItems[index].Content as AudioClip, _audioPosition, _returnInstance, itemVolume * volume, false, AccumSpacialBlend(), mixerGroup);
                     }
                 }
@@ -689,6 +689,7 @@ namespace Caldavo
             if (audioProp == null || spatialProp == null)
             {
                 Debug.LogWarning("Check the basic properties of " + temp.name);
+                return;
             }
             if (advancedProp != null || rtpcProp != null)
             {
@@ -698,7 +699,6 @@ namespace Caldavo
             float volume = temp.GenerateVolume * volumeFactor;
 
             float pitch = temp.GeneratePitch * pitchFactor;
-            // audioProp and spatialProp are dereferenced even when the warning above has fired.
             bool loop = audioProp.Looping;
 
             float spatialBlend = spatialProp.SpatialBlend;

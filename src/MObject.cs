@@ -23,7 +23,7 @@ namespace Caldavo
 
         /// <summary>
         /// Only playables can return an instance. An MSound always does, and a container does when
-        /// any item does, checked recursively through nested containers.
+        /// any item is an AudioClip or returns one, checked recursively through nested containers.
         /// </summary>
         public virtual bool ReturnsInstance
         {
@@ -39,7 +39,7 @@ namespace Caldavo
                         MContainer container = this as MContainer;
                         for (int x = 0; x < container.PItems.Count; x++)
                         {
-                            if ((container.PItems[x].Content as MObject).ReturnsInstance)
+                            if (container.PItems[x].Content is AudioClip || (container.PItems[x].Content as MObject).ReturnsInstance)
                                 return true;
                         }
                     }

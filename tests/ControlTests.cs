@@ -249,25 +249,28 @@ namespace Caldavo.Tests
             Start();
             MQuadAmbience quad = ScriptableObject.CreateInstance<MQuadAmbience>();
             quad.AudioProp = new MAudioProp { Looping = true };
-            quad.SpatialProp = new MSpatialProp();
+            quad.SpatialProp = new MSpatialProp { RollOff = MDistanceAttenuation.Rolloff.Linear, MaxDistance = 11 };
             quad.FL.Content = Clip(10, "fl");
             quad.FR.Content = Clip(10, "fr");
             quad.RL.Content = Clip(10, "rl");
             quad.RR.Content = Clip(10, "rr");
 
-            MHandle handle = quad.Play(new Vector3(3, 0, 4));
+            MHandle handle = quad.Play(new Vector3(3, 0, 4), -1, 0.5f);
             Step();
             Assert.Equal(4, Playing().Count);
             Assert.Equal(new Vector3(1, 0, -1), Playing("fl").transform.position);
 
             Camera.main.transform.position = new Vector3(10, 0, 0);
-            Step(2);
+            Step(5);
             Assert.Equal(new Vector3(11, 0, -1), Playing("fl").transform.position);
+            Assert.Equal(0.5f * 0.9586f, Playing("fl").volume, 3);
             Assert.Equal(new Vector3(9, 0, 1), Playing("rr").transform.position);
 
             handle.Stop();
             Step(10);
             Assert.False(handle.HasInstance);
+            quad.SpatialProp = null;
+            Assert.Null(quad.Play(Vector3.zero));
             AssertAllPooled();
             Assert.Null(MListener.CameraPositionChanged);
             Sound().Play(new Vector3(12, 0, 8));

@@ -83,11 +83,15 @@ namespace Caldavo.Tests
             car.transform.position = new Vector3(0, 0, 2);
 
             Sound().Play(car.transform);
+            MContainer clipOnly = Asset<MContainer>();
+            clipOnly.PItems.Add(new MPlayableItem { Content = Clip(10, "item") });
+            clipOnly.Play(car.transform);
             Step();
             car.transform.position = new Vector3(0, 0, 5);
             Step();
-            Assert.Equal(new Vector3(0, 0, 5), Playing()[0].transform.position);
-            Assert.Equal(0.2f, Playing()[0].volume, 3);
+            Assert.Equal(new Vector3(0, 0, 5), Playing("clip").transform.position);
+            Assert.Equal(new Vector3(0, 0, 5), Playing("item").transform.position);
+            Assert.Equal(0.2f, Playing("clip").volume, 3);
 
             Object.Destroy(car);
             Step();
@@ -100,10 +104,15 @@ namespace Caldavo.Tests
             Start(c => c.PanDebth = 0.4f);
 
             Sound().Play2D(-1f);
+            MContainer blend = Asset<MContainer>(Sound(10, "tone"));
+            blend.PItems.Insert(0, new MPlayableItem { Content = Clip(10, "click") });
+            blend.Playmode = MUtil.PlayMode.Blending;
+            blend.Play2D();
             Step();
 
-            Assert.Equal(0f, Playing()[0].spatialBlend);
-            Assert.Equal(-0.4f, Playing()[0].panStereo, 3);
+            Assert.Equal(0f, Playing("clip").spatialBlend);
+            Assert.Equal(-0.4f, Playing("clip").panStereo, 3);
+            Assert.Equal(0f, Playing("tone").spatialBlend);
         }
 
         [Fact]
@@ -150,6 +159,7 @@ namespace Caldavo.Tests
             ((MSound)root.PItems[1].Content).SpatialProp = null;
 
             Assert.Null(noClip.Play(Vector3.zero));
+            Assert.True(inner.ReturnsInstance);
             root.Play(new Vector3(0, 0, 5));
             Step();
 
