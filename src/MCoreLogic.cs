@@ -264,9 +264,11 @@ namespace Caldavo
             {
                 SetPosition(position);
             }
-            // The result of SetInstance is not checked here, so TriggerClip and the code after it
-            // expect _returnInstance to be non-null.
-            SetInstance(0, parentInstance);
+            // Without a pool manager or a pooled instance there is nothing to play the clip in.
+            if (!SetInstance(0, parentInstance))
+            {
+                return null;
+            }
             TriggerClip(clip, volume, loop, spacialBlend, mixerGroup);
 
             if (parentInstance == null)
@@ -292,6 +294,10 @@ namespace Caldavo
         {
             // Clip voices are requested at priority 0.
             MVoice voice = MPoolManager.Instance.GetVoice(0);
+            if (voice == null)
+            {
+                return;
+            }
             _returnInstance.AddVoice(voice);
             voice.SetProperties(clip, volume, 1.0f, loop, spacialBlend, mixerGroup, MDistanceAttenuation.Rolloff.Logarithmic,
                 null, 1, 50, 0.0f, 0.0f, 0.0f, 1.0f, false, 0.0f, 1.0f, 22000.0f, 1.0f, 10.0f, 1.0f, 1.0f);

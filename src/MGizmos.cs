@@ -59,8 +59,9 @@ namespace Caldavo
             Debug.Log("panning units: " + (cam.pixelWidth / MFlatPanning.UnitLength) + " / unit pixels: " + MFlatPanning.UnitLength);
             Gizmos.color = Color.blue;
             // Blue reference bar, UnitLength pixels long, starting at screen centre and raised by
-            // a third of the screen height.
-            Gizmos.DrawLine(cam.ScreenToWorldPoint(center + new Vector2(MFlatPanning.UnitLength, cam.pixelHeight / 3)), cam.ScreenToWorldPoint(center + new Vector2(0, cam.pixelHeight / 3)));
+            // a third of the screen height, in front of the near plane as in ScreenPos.
+            Vector3 depth = new Vector3(0, 0, cam.nearClipPlane + 1);
+            Gizmos.DrawLine(cam.ScreenToWorldPoint((Vector3)(center + new Vector2(MFlatPanning.UnitLength, cam.pixelHeight / 3)) + depth), cam.ScreenToWorldPoint((Vector3)(center + new Vector2(0, cam.pixelHeight / 3)) + depth));
 
             // The same length centred: UnitLength pixels over the screen width as a fraction.
             Gizmos.DrawLine(ScreenPos(0.5f - ((MFlatPanning.UnitLength / 2f) / MFlatPanning.DynamicDistanceFactor) / cam.pixelWidth, 0.7f), ScreenPos(0.5f + ((MFlatPanning.UnitLength / 2f) / MFlatPanning.DynamicDistanceFactor) / cam.pixelWidth, 0.7f));

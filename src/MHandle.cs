@@ -94,9 +94,9 @@ namespace Caldavo
         /// <param name="fadeTime">fadeTime on time/param transitions</param>
         public MHandle Play(float fadeTime = -1)
         {
-            // Returns this so calls can be chained, as PlayFlat does.
+            // Returns this so calls can be chained, as PlayFlat does, also without an instance.
             if (!HasInstance)
-                return null;
+                return this;
 
             _instance.Play(fadeTime);
             return this;

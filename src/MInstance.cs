@@ -698,9 +698,8 @@ namespace Caldavo
 
 			if (rtpcs != null)
 			{
-				// Dictionary.Add throws when the voice already has an entry, so each voice can
-				// bring parameter lists only once.
-				_rtpcs.Add(voice, rtpcs);
+				// A voice added again replaces the parameter list it brought before.
+				_rtpcs[voice] = rtpcs;
 			}
 
 			// Duplicates are skipped, but the links and the timestamp above are still reassigned.

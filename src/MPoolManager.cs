@@ -140,7 +140,7 @@ namespace Caldavo
         /// <summary>
         /// EnsureBuffer's result is treated as the number of objects it could not supply. Each
         /// missing child is taken from the active pool at priority 0, which can take any victim
-        /// whose priority is above 0.
+        /// whose priority is above 0, and is reset, so its voice lets go of it first.
         /// </summary>
         public void EnsureBuffers()
         {
@@ -148,7 +148,13 @@ namespace Caldavo
             int childBuffer = _cAvailable.EnsureBuffer(MManager.Config.VoiceBuffer);
             for (int i = 0; i < childBuffer; i++)
             {
-                _cAvailable.PutObject(_cActive.StealObject(0, false));
+                MChild child = (MChild)_cActive.StealObject(0, false);
+                if (child == null)
+                {
+                    break;
+                }
+                child.Reset();
+                SetChildAvailable(child);
             }
 
             //instances
@@ -177,6 +183,10 @@ namespace Caldavo
             if (instance == null && MConfig.DebugMode)
             {
                 MDebug.LogWarning("Instance stealing not implemented!");
+            }
+            if (instance == null)
+            {
+                return null;
             }
             instance.SetStatus(MUtil.PoolState.InTransition);
             instance.SetPriority(priority);
@@ -243,6 +253,10 @@ namespace Caldavo
             if (voice == null && MConfig.DebugMode)
             {
                 MDebug.LogWarning("Voice stealing not implemented!");
+            }
+            if (voice == null)
+            {
+                return null;
             }
             voice.SetStatus(MUtil.PoolState.InTransition);
             return voice;

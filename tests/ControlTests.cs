@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using Xunit;
 using static Caldavo.Tests.Game;
@@ -43,6 +44,7 @@ namespace Caldavo.Tests
             handle.Stop(0);
             Step();
             AssertAllPooled();
+            handle.Play().Stop();
         }
 
         [Fact]
@@ -147,6 +149,10 @@ namespace Caldavo.Tests
             MRtpcDict.SetValue(level, 0);
             Step(2);
             Assert.Equal(10f, Playing("filtered").GetComponent<AudioHighPassFilter>().cutoffFrequency, 1);
+
+            // A voice added again brings a new parameter list.
+            handle._instance.AddVoice(handle._instance._voices[0], new List<MModulationItem>());
+            Assert.Equal(1, handle._instance.GetVoiceCount());
         }
 
         [Fact]
@@ -180,6 +186,11 @@ namespace Caldavo.Tests
             Step(2);
             Assert.Equal(2, Playing().Count);
             Assert.All(Playing(), s => Assert.Equal(0.6f, s.time, 3));
+
+            // A child taken back to refill the free pool leaves its voice first.
+            Pools.EnsureBuffers();
+            Assert.Empty(Playing());
+            Assert.Equal(2, Pools.AvailableVoiceCount);
         }
 
         [Fact]

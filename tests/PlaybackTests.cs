@@ -234,6 +234,15 @@ namespace Caldavo.Tests
             Assert.Equal(0.25f, Playing("bare").volume, 3);
             Step(10);
             AssertAllPooled();
+
+            // Pools that can supply nothing play nothing and leave nothing taken.
+            Pools._vAvailable = new MGenericPool();
+            Assert.Null(Sound().Play(Vector3.zero));
+            MCoreLogic.RunClip(Clip(1), Vector3.zero);
+            Step();
+            AssertAllPooled();
+            Pools._iAvailable = new MGenericPool();
+            Assert.Null(MCoreLogic.RunClip(Clip(1), Vector3.zero));
         }
     }
 }

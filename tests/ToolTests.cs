@@ -51,6 +51,12 @@ namespace Caldavo.Tests
             MFlatPanning.DynamicDistanceFactor = 0.5f;
             handle.SetFlatPosition(new Vector3(4, 0, 0));
             Assert.Equal(4, handle._instance.Distance, 3);
+
+            // Before a manager has started there is no config, and the distance is not scaled.
+            typeof(MManager).GetProperty("Config").SetValue(null, null);
+            float distance;
+            MFlatPanning.GetAudioParameters(new Vector3(4, 0, 0), out _, out distance, out _);
+            Assert.Equal(4, distance, 3);
         }
 
         [Fact]

@@ -58,6 +58,8 @@ namespace Caldavo.Extended
                 RaycastHit hit;
                 Physics.Raycast(cam.transform.position, cam.transform.forward, out hit);
                 var hitpos = hit.point;
+                // Distances are measured on screen from this point, where the camera looks.
+                focus = hitpos;
                 // This is the number of screen pixels covered by one world unit along the camera's
                 // right, at the point the camera looks at.
                 UnitLength = cam.WorldToScreenPoint(hitpos + cam.transform.right).x - cam.WorldToScreenPoint(hitpos).x;
@@ -87,8 +89,8 @@ namespace Caldavo.Extended
             // This is the screen distance in world units. For example, 200 px with UnitLength 40
             // gives 5, which is then scaled by DistanceFactor.
             var polardist = Vector2.Distance(cam.WorldToScreenPoint(focus) / UnitLength, vp / UnitLength);
-            distance = (polardist * MManager.Config.DistanceFactor);
-            if (MManager.Config.DynamicDistanceFactor)
+            distance = (polardist * (MManager.Config != null ? MManager.Config.DistanceFactor : 1));
+            if (MManager.Config != null && MManager.Config.DynamicDistanceFactor)
                 distance *= DynamicDistanceFactor;
         }
     }
