@@ -153,8 +153,7 @@ namespace Caldavo
                 {
                     break;
                 }
-                child.Reset();
-                SetChildAvailable(child);
+                child.Pool();
             }
 
             //instances
