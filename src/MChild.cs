@@ -207,7 +207,7 @@ namespace Caldavo
 		/// Create a new gameobject in the editor with an audiosource component.
 		/// </summary>
 		/// <returns></returns>
-		public static MChild CreatInstance()
+		public static MChild CreateInstance()
 		{
 			// Debug
 			_childCount++;

@@ -253,7 +253,7 @@ namespace Caldavo
         /// it; with a parent instance the voice is only attached, the trigger's placement is kept,
         /// and the caller starts playback.
         /// </summary>
-        public static MInstance RunClip(AudioClip clip, Vector3 position, MInstance parentInstance = null, float volume = 1.0f, bool loop = false, float spacialBlend = 1.0f, AudioMixerGroup mixerGroup = null)
+        public static MInstance RunClip(AudioClip clip, Vector3 position, MInstance parentInstance = null, float volume = 1.0f, bool loop = false, float spatialBlend = 1.0f, AudioMixerGroup mixerGroup = null)
         {
             if (clip == null)
             {
@@ -269,7 +269,7 @@ namespace Caldavo
             {
                 return null;
             }
-            TriggerClip(clip, volume, loop, spacialBlend, mixerGroup);
+            TriggerClip(clip, volume, loop, spatialBlend, mixerGroup);
 
             if (parentInstance == null)
             {
@@ -290,7 +290,7 @@ namespace Caldavo
             return _returnInstance;
         }
 
-        private static void TriggerClip(AudioClip clip, float volume = 1.0f, bool loop = false, float spacialBlend = 1.0f, AudioMixerGroup mixerGroup = null)
+        private static void TriggerClip(AudioClip clip, float volume = 1.0f, bool loop = false, float spatialBlend = 1.0f, AudioMixerGroup mixerGroup = null)
         {
             // Clip voices are requested at priority 0.
             MVoice voice = MPoolManager.Instance.GetVoice(0);
@@ -299,7 +299,7 @@ namespace Caldavo
                 return;
             }
             _returnInstance.AddVoice(voice);
-            voice.SetProperties(clip, volume, 1.0f, loop, spacialBlend, mixerGroup, MDistanceAttenuation.Rolloff.Logarithmic,
+            voice.SetProperties(clip, volume, 1.0f, loop, spatialBlend, mixerGroup, MDistanceAttenuation.Rolloff.Logarithmic,
                 null, 1, 50, 0.0f, 0.0f, 0.0f, 1.0f, false, 0.0f, 1.0f, 22000.0f, 1.0f, 10.0f, 1.0f, 1.0f);
         }
         #endregion
@@ -348,7 +348,7 @@ namespace Caldavo
                 }
                 else if (input is MQuadAmbience)
                 {
-                    RunQaudAmbience(input as MQuadAmbience, volumeFactor, pitchFactor);
+                    RunQuadAmbience(input as MQuadAmbience, volumeFactor, pitchFactor);
                 }
                 else if (input is MStop)
                 {
@@ -452,7 +452,7 @@ namespace Caldavo
 
                     if (!_2Dplayback)
                     {
-                        spatialBlend = AccumSpacialBlend();
+                        spatialBlend = AccumSpatialBlend();
                     }
 
                     // The voice falls back to 2D panning when 2D playback was asked for, or when
@@ -490,10 +490,10 @@ namespace Caldavo
                     float reverbMix = AccumReverbMix();
 
                     bool fx;
-                    bool listerFx;
+                    bool listenerFx;
                     bool pause;
                     bool volumeIgnore;
-                    AccumBypassFx(out fx, out listerFx, out pause, out volumeIgnore);
+                    AccumBypassFx(out fx, out listenerFx, out pause, out volumeIgnore);
 
                     MPlayableItem leadInAction = null;
                     MPlayableItem followAction = null;
@@ -543,7 +543,7 @@ namespace Caldavo
                     }
 
                     voice.SetProperties(tempClip, volume, pitch, loop, spatialBlend, unityMixerGroup, rollOff, curve, minDistance, maxDistance, fadeIn, fadeOut, pan, depth, hrtf, spread, doppler, lpf, lpfQ, hpf, hpfQ, reverbMix,
-                        fx, listerFx, pause, volumeIgnore, leadInAction, followAction);
+                        fx, listenerFx, pause, volumeIgnore, leadInAction, followAction);
 
                     // RTPC modulations are gathered from the whole stack while this sound is still
                     // on it, so the gathering must happen before HierarchyRemove.
@@ -605,7 +605,7 @@ namespace Caldavo
                         AudioMixerGroup mixerGroup = null;
                         MMixerGroup mGroup = null;
                         AccumMixerGroup(out mGroup, out mixerGroup);
-                        RunClip(input.PItems[index].Content as AudioClip, _audioPosition, _returnInstance, itemVolume * volume, false, AccumSpacialBlend(), mixerGroup);
+                        RunClip(input.PItems[index].Content as AudioClip, _audioPosition, _returnInstance, itemVolume * volume, false, AccumSpatialBlend(), mixerGroup);
                     }
                 }
             }
@@ -637,7 +637,7 @@ namespace Caldavo
                         AudioMixerGroup mixerGroup = null;
                         MMixerGroup mGroup = null;
                         AccumMixerGroup(out mGroup, out mixerGroup);
-                        RunClip(leadIn.Content as AudioClip, _audioPosition, _returnInstance, volume, false, AccumSpacialBlend(), mixerGroup);
+                        RunClip(leadIn.Content as AudioClip, _audioPosition, _returnInstance, volume, false, AccumSpatialBlend(), mixerGroup);
                     }
                 }
 
@@ -665,7 +665,7 @@ namespace Caldavo
         /// Builds a separate four-voice instance, one voice per corner (FL, FR, RL, RR), directly
         /// from this object's own properties with no inheritance.
         /// </summary>
-        private static void RunQaudAmbience(MQuadAmbience input, float volumeFactor = 1.0f, float pitchFactor = 1.0f)
+        private static void RunQuadAmbience(MQuadAmbience input, float volumeFactor = 1.0f, float pitchFactor = 1.0f)
         {
             // Nesting is reported and pauses the editor, but the method keeps going and overwrites
             // _returnInstance.
@@ -980,7 +980,7 @@ namespace Caldavo
         /// level sets the result to 0 and ends the walk. Example: blends of 0.5 and 0.8 give 0.4.
         /// With no overriding level the result is 0 (2D).
         /// </summary>
-        private static float AccumSpacialBlend()
+        private static float AccumSpatialBlend()
         {
             float value = 1.0f;
             bool done = false;
@@ -1020,10 +1020,10 @@ namespace Caldavo
         /// <summary>
         /// The first overriding level from the root supplies both pan and depth.
         /// </summary>
-        private static void GetPan(out float pan, out float debth)
+        private static void GetPan(out float pan, out float depth)
         {
             pan = 0.0f;
-            debth = 1.0f;
+            depth = 1.0f;
 
             for (int i = 0; i <= _hierarchyLevel; i++)
             {
@@ -1032,7 +1032,7 @@ namespace Caldavo
                     if (_soundHierarchy[i].SpatialProp.ParentOverride)
                     {
                         pan = _soundHierarchy[i].SpatialProp.Pan;
-                        debth = _soundHierarchy[i].SpatialProp.PanDepth;
+                        depth = _soundHierarchy[i].SpatialProp.PanDepth;
                         return;
                     }
                 }

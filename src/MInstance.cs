@@ -101,9 +101,9 @@ namespace Caldavo
 		#region Methods IPoolable
 
 		/// <summary>
-		/// Parameter -1 is default and means panning debth is take from the project configuration.
+		/// Parameter -1 is default and means panning depth is taken from the project configuration.
 		/// </summary>
-		private static float _panDebth = -1f;
+		private static float _panDepth = -1f;
 
 		/// <summary>
 		/// Create a new empty Instance instance.
@@ -593,12 +593,12 @@ namespace Caldavo
 		{
 			// The pan limit is read from config once and cached for all instances; with a limit of
 			// 0.8, a pan of -1 becomes -0.8.
-			if (_panDebth == -1)
+			if (_panDepth == -1)
 			{
-				_panDebth = MManager.Config.PanDebth;
+				_panDepth = MManager.Config.PanDebth;
 			}
 
-			pan = Mathf.Clamp(pan, -_panDebth, _panDebth);
+			pan = Mathf.Clamp(pan, -_panDepth, _panDepth);
 			_panningPosition = pan;
 
 			// Playing voices take the new pan at once.

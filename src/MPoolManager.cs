@@ -104,7 +104,7 @@ namespace Caldavo
             }
             if (_cAvailable == null)
             {
-                _cAvailable = new MGenericPool(_config.MinVoiceCount, _config.MaxVoiceCount, MChild.CreatInstance, MConfig.VerboseLogging);
+                _cAvailable = new MGenericPool(_config.MinVoiceCount, _config.MaxVoiceCount, MChild.CreateInstance, MConfig.VerboseLogging);
             }
             if (_cActive == null)
             {

@@ -76,7 +76,7 @@ namespace Caldavo
             }
             priorityList.Sort((a, b) => b.CompareTo(a));
             MPoolable victim = null;
-            byte victimPriorityHash = 255;
+            byte victimPriority = 255;
             bool found = false;
             for (int i = 0; i < priorityList.Count; i++)
             {
@@ -93,16 +93,16 @@ namespace Caldavo
                 }
                 if (found)
                 {
-                    victimPriorityHash = priorityList[i];
-                    victim = _priorityCache[victimPriorityHash][0];
+                    victimPriority = priorityList[i];
+                    victim = _priorityCache[victimPriority][0];
                     // A victim is taken only if the pool really holds it. Otherwise no other
                     // candidate is tried. Empty priority groups are dropped from the cache.
                     if (RemoveObject(victim))
                     {
-                        _priorityCache[victimPriorityHash].Remove(victim);
-                        if (_priorityCache[victimPriorityHash].Count == 0)
+                        _priorityCache[victimPriority].Remove(victim);
+                        if (_priorityCache[victimPriority].Count == 0)
                         {
-                            _priorityCache.Remove(victimPriorityHash);
+                            _priorityCache.Remove(victimPriority);
                         }
                         return victim;
                     }

@@ -60,7 +60,7 @@ namespace Caldavo {
 		private float _spatialBlend;
 		private bool _hrtf;
 		private float _pan;
-		private float _panDebth;
+		private float _panDepth;
 		private float _spread;
 		private float _doppler;
 		private MDistanceAttenuation.Rolloff _rolloff;
@@ -148,7 +148,7 @@ namespace Caldavo {
 		private float Pan {
 			get {
 				MDebug.DebugFilter(Clip.name, "intance pan: " + _instancePan);
-				return MUtil.GetPanValue((_pan + _instancePan) * _panDebth);
+				return MUtil.GetPanValue((_pan + _instancePan) * _panDepth);
 			}
 		}
 
@@ -400,7 +400,7 @@ namespace Caldavo {
 			float spatialBlend = 1, AudioMixerGroup mixerGroup = null,
 			MDistanceAttenuation.Rolloff rolloff = MDistanceAttenuation.Rolloff.Logarithmic,
 			AnimationCurve rolloffCurve = null, double minDistance = 1, double maxDistance = 50,
-			float fadeIn = 0, float fadeOut = 0, float pan = 0, float panDebth = 1,
+			float fadeIn = 0, float fadeOut = 0, float pan = 0, float panDepth = 1,
 			bool hrtf = false, float spread = 0, float doppler = 1,
 			float lpfFreq = 22000, float lpfQ = 1, float hpfFreq = 10,
 			float hpfQ = 1, float reverbZoneMix = 1,
@@ -414,7 +414,7 @@ namespace Caldavo {
 			_spatialBlend = spatialBlend;
 			_hrtf = hrtf;
 			_pan = pan;
-			_panDebth = panDebth;
+			_panDepth = panDepth;
 			_spread = spread;
 			_doppler = doppler;
 			_rolloff = rolloff;

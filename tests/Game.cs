@@ -19,7 +19,7 @@ namespace Caldavo.Tests
             EngineLoop.Reset();
             // Statics outlive a scene in this process; a new scene starts them anew.
             typeof(MPoolManager).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            typeof(MInstance).GetField("_panDebth", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, -1f);
+            typeof(MInstance).GetField("_panDepth", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, -1f);
             MListener.CameraPositionChanged = null;
             MDebug.SoundFilter = string.Empty;
             MDebug.BreakOnFilter = false;
