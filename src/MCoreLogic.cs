@@ -141,7 +141,7 @@ namespace Caldavo
         /// added to that existing instance. Returns false when there is no pool manager or the pool
         /// returns no instance.
         /// </summary>
-        private static bool SetInstance(byte priority = (byte)0, MInstance parentInstance = null)
+        private static bool SetInstance(byte priority = 0, MInstance parentInstance = null)
         {
             if (MPoolManager.Instance == null)
             {
@@ -675,36 +675,35 @@ namespace Caldavo
                 Debug.Break();
             }
 
-            MQuadAmbience temp = input;
             MQuadInstance instance = new MQuadInstance();
 
             // Priority defaults to 0 here, unlike the 128 used for plain sounds.
-            byte prio = temp.AdvancedProp != null ? temp.AdvancedProp.Priority : (byte)0;
+            byte prio = input.AdvancedProp != null ? input.AdvancedProp.Priority : (byte)0;
 
             #region ExtraProps
-            if (temp.OutputGroup != null)
+            if (input.OutputGroup != null)
             {
-                MManager.Mixer.AddGroup(temp.OutputGroup);
+                MManager.Mixer.AddGroup(input.OutputGroup);
             }
 
-            var audioProp = temp.AudioProp;
-            var spatialProp = temp.SpatialProp;
-            var advancedProp = temp.AdvancedProp;
-            var rtpcProp = temp.RtpcProp;
+            var audioProp = input.AudioProp;
+            var spatialProp = input.SpatialProp;
+            var advancedProp = input.AdvancedProp;
+            var rtpcProp = input.RtpcProp;
 
             if (audioProp == null || spatialProp == null)
             {
-                Debug.LogWarning("Check the basic properties of " + temp.name);
+                Debug.LogWarning("Check the basic properties of " + input.name);
                 return;
             }
             if (advancedProp != null || rtpcProp != null)
             {
-                Debug.LogWarning("Check the extra properties of " + temp.name);
+                Debug.LogWarning("Check the extra properties of " + input.name);
             }
 
-            float volume = temp.GenerateVolume * volumeFactor;
+            float volume = input.GenerateVolume * volumeFactor;
 
-            float pitch = temp.GeneratePitch * pitchFactor;
+            float pitch = input.GeneratePitch * pitchFactor;
             bool loop = audioProp.Looping;
 
             float spatialBlend = spatialProp.SpatialBlend;
@@ -741,21 +740,21 @@ namespace Caldavo
                 switch (i)
                 {
                     case 0:
-                        tempClip = temp.FL.Content as AudioClip;
+                        tempClip = input.FL.Content as AudioClip;
                         break;
                     case 1:
-                        tempClip = temp.FR.Content as AudioClip;
+                        tempClip = input.FR.Content as AudioClip;
                         break;
                     case 2:
-                        tempClip = temp.RL.Content as AudioClip;
+                        tempClip = input.RL.Content as AudioClip;
                         break;
                     case 3:
-                        tempClip = temp.RR.Content as AudioClip;
+                        tempClip = input.RR.Content as AudioClip;
                         break;
                 }
 
-                voice.ParentObject = temp;
-                voice.ParentSound = temp;
+                voice.ParentObject = input;
+                voice.ParentSound = input;
                 voice.SetPriority(prio);
                 voice.SetProperties(tempClip, volume, pitch, loop, spatialBlend, mixerGroup, rollOff, curve, minDistance, maxDistance, fadeIn, fadeOut, 0.0f, 1.0f, hrtf, 0.0f, 1.0f, 22000.0f, 1.0f, 10.0f, 1.0f, 1.0f);
             }
@@ -857,7 +856,7 @@ namespace Caldavo
 
             for (int i = _hierarchyLevel; i >= 0; i--)
             {
-                if (priority != (byte)0)
+                if (priority != 0)
                 {
                     if (_soundHierarchy[i].AdvancedProp != null)
                     {

@@ -129,14 +129,14 @@ namespace Caldavo
             pan = 0.5f + pan / 2;
 
             Gizmos.color = new Color(1f, 0f, 0f, 0.7f);
-            Gizmos.DrawLine(MGizmos.ScreenPos(pan, 0f), MGizmos.ScreenPos(pan, 0.2f));
+            Gizmos.DrawLine(ScreenPos(pan, 0f), ScreenPos(pan, 0.2f));
             Gizmos.DrawIcon(position, "X");
 
             // The line to the object is drawn only while its viewport x and y lie inside 0..1.
             if (IsOnScreen(position))
             {
                 Gizmos.color = new Color(1f, 0.5f, 0.5f, 0.4f);
-                Gizmos.DrawLine(position, MGizmos.ScreenPos(pan, 0.2f));
+                Gizmos.DrawLine(position, ScreenPos(pan, 0.2f));
             }
         }
 
@@ -162,8 +162,8 @@ namespace Caldavo
         {
             Camera cam = Camera.main;
 
-            float width = (float)cam.pixelWidth;
-            float height = (float)cam.pixelHeight;
+            float width = cam.pixelWidth;
+            float height = cam.pixelHeight;
 
             // Depth of nearClipPlane + 1 keeps the point in front of the near plane so it is not
             // clipped.

@@ -36,7 +36,7 @@ namespace Caldavo {
 		/// </summary>
 		private bool _paused;
 
-		private Vector3 _position = new Vector3(0, 0, 0);
+		private Vector3 _position = Vector3.zero;
 
 		//values modified by realtime modifiers
 		private float _rtpcVolume = 1;
